@@ -247,7 +247,7 @@ class Remover
     /// <summary>
     /// Relative names of the program's files and folders; Run deletes each one under Target.
     /// </summary>
-    static readonly string[] ProgramItems = P.ProgramItems;
+    static readonly string[] ProgramItems = AppStrings.ProgramItems;
 
     /// <summary>
     /// The order matters. Processes are stopped before deletion so they release their files. The
@@ -294,18 +294,18 @@ class Remover
                 }
         }
         else
-            Log("Veriler korundu (" + string.Join(", ", P.DataItems) + ", *.anahtar, *-tasima-oncesi-*).");
+            Log("Veriler korundu (" + string.Join(", ", AppStrings.DataItems) + ", *.anahtar, *-tasima-oncesi-*).");
         Unregister();
         Step("Mola kaldırıldı.");
     }
 
     /// <summary>
-    /// Matches exact names from P.DataItems, or patterns such as "veri-yedek.zip", "x.anahtar" or
+    /// Matches exact names from AppStrings.DataItems, or patterns such as "veri-yedek.zip", "x.anahtar" or
     /// "ayar-tasima-oncesi-1.json".
     /// </summary>
     static bool IsData(string name)
     {
-        foreach (string d in P.DataItems)
+        foreach (string d in AppStrings.DataItems)
             if (name.Equals(d, StringComparison.OrdinalIgnoreCase))
                 return true;
         return name.StartsWith("veri-", StringComparison.OrdinalIgnoreCase) ||

@@ -118,7 +118,7 @@ internal class Setup
             CopyFile(Path.Combine(Program, file), Path.Combine(Target, file));
         string guide = Path.Combine(Package, "BENIOKU.txt");
         if (File.Exists(guide)) CopyFile(guide, Path.Combine(Target, "BENIOKU.txt"));
-        foreach (string obsolete in P.OldItems) DeleteFile(Path.Combine(Target, obsolete));
+        foreach (string obsolete in AppStrings.OldItems) DeleteFile(Path.Combine(Target, obsolete));
         Log(done[0] + " dosya denetlendi.");
 
         if (!File.Exists(Path.Combine(Target, "Mola.exe")) || !File.Exists(Path.Combine(Target, "app\\server.mjs")))
@@ -297,12 +297,12 @@ internal class Setup
     // Adds or repairs the private-network rule for this folder's node.exe when tablets reach Mola over the LAN.
     void EnsureFirewall()
     {
-        if (P.FirewallOnlyWithLan && !Lan())
+        if (AppStrings.FirewallOnlyWithLan && !Lan())
         {
             Log("Güvenlik duvarı izni gerekmiyor (Merkez yalnız bu bilgisayardan erişilir; MERKEZ_LAN yok).");
             return;
         }
-        if (!P.FirewallOnlyWithLan && Local.Setting(Target, "MOLA_LAN") == "0")
+        if (!AppStrings.FirewallOnlyWithLan && Local.Setting(Target, "MOLA_LAN") == "0")
         {
             Log("Güvenlik duvarı izni gerekmiyor (ayarlar.cmd: MOLA_LAN=0, yalnız bu bilgisayar).");
             return;

@@ -76,11 +76,11 @@ internal static class Entry
 
 internal class SetupWindow : Form
 {
-    static readonly Color Green = P.Back;
-    static readonly Color Field = P.Field;
-    static readonly Color Cream = P.Cream;
-    static readonly Color Soft = P.Soft;
-    static readonly Color Warn = P.Warn;
+    static readonly Color Green = AppStrings.Back;
+    static readonly Color Field = AppStrings.Field;
+    static readonly Color Cream = AppStrings.Cream;
+    static readonly Color Soft = AppStrings.Soft;
+    static readonly Color Warn = AppStrings.Warn;
     static readonly MethodInfo GetState = typeof(Control).GetMethod("GetState",
         BindingFlags.NonPublic | BindingFlags.Instance);
     const int OpenWidth = 120;
