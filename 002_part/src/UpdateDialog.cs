@@ -29,12 +29,13 @@ internal static class UpdateDialog
             heading.Text = "Mola çalışıyor";
             heading.Font = new Font("Georgia", 16);
             heading.SetBounds(Ui.S(24), Ui.S(18), Ui.S(470), Ui.S(34));
+            form.Controls.Add(heading);
+            // Added before it is measured, so that it measures in the dialog's font.
             Label message = new Label();
             message.Text = text;
+            form.Controls.Add(message);
             message.SetBounds(Ui.S(26), heading.Bottom + Ui.S(8), Ui.S(470), 10);
             message.Height = Ui.TextHeight(message, 40);
-            form.Controls.Add(heading);
-            form.Controls.Add(message);
 
             int y = message.Bottom + Ui.S(20);
             Button cancel = Choice(form, "Vazgeç", 100, y, false);
