@@ -36,8 +36,8 @@ public sealed class Machine : IDisposable
     // Runs file (a program of the package, or a stand-in) with PATH led by path; keeps its standard output.
     public int Run(string file, string arguments, string path = null)
     {
-        bool managed = file.EndsWith("Kaldir.exe") || file.EndsWith("Kurulum.exe");
-        ProcessStartInfo info = new ProcessStartInfo(managed ? "mono" : file, managed ? "\"" + file + "\" " + arguments : arguments);
+        // Mono starts a managed .exe in a new runtime, as Setup starts Mola-Kaldir.exe.
+        ProcessStartInfo info = new ProcessStartInfo(file, arguments);
         info.UseShellExecute = false;
         info.RedirectStandardOutput = true;
         info.EnvironmentVariables["HOME"] = Home;
