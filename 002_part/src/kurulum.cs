@@ -83,6 +83,8 @@ internal class SetupWindow : Form
     static readonly Color Warn = AppStrings.Warn;
     static readonly MethodInfo GetState = typeof(Control).GetMethod("GetState",
         BindingFlags.NonPublic | BindingFlags.Instance);
+    static readonly PropertyInfo VisibleInternal = typeof(Control).GetProperty("VisibleInternal",
+        BindingFlags.NonPublic | BindingFlags.Instance);
     const int OpenWidth = 120;
 
     readonly Setup setup;
@@ -209,7 +211,11 @@ internal class SetupWindow : Form
     static bool IsShown(Control c)
     {
         try { return (bool)GetState.Invoke(c, new object[] { 2 }); }
-        catch (Exception) { return c.Visible; }
+        catch (Exception)
+        {
+            try { return (bool)VisibleInternal.GetValue(c); }
+            catch (Exception) { return c.Visible; }
+        }
     }
 
     void Place(Label label, string text)
