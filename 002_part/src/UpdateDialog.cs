@@ -57,21 +57,11 @@ internal static class UpdateDialog
         }
     }
 
-    // Styled as the installer's buttons (SetupWindow.Style).
     static Button Choice(Form form, string text, int w, int y, bool primary)
     {
         Button button = new Button();
-        button.Text = text;
-        button.Size = Ui.Z(w, 36);
+        SetupWindow.Style(form, button, text, w, 36, primary);
         button.Top = y;
-        button.FlatStyle = FlatStyle.Flat;
-        button.Cursor = Cursors.Hand;
-        button.FlatAppearance.BorderColor = AppStrings.Cream;
-        button.FlatAppearance.BorderSize = 1;
-        button.BackColor = primary ? AppStrings.Cream : AppStrings.Back;
-        button.ForeColor = primary ? AppStrings.Back : AppStrings.Cream;
-        if (primary) button.Font = new Font("Segoe UI", 10, FontStyle.Bold);
-        form.Controls.Add(button);
         return button;
     }
 }

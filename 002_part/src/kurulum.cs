@@ -127,7 +127,7 @@ internal class SetupWindow : Form
         folder.Text = setup.Target; folder.TabStop = false;
         Controls.Add(folder);
         change = new Button();
-        Style(change, "Değiştir", 100, 29, false);
+        Style(this, change, "Değiştir", 100, 29, false);
         change.Click += (_, __) => Choose();
 
         desktop = new CheckBox();
@@ -152,14 +152,14 @@ internal class SetupWindow : Form
         status.ForeColor = Soft;
 
         install = new Button();
-        Style(install, "Kur", 130, 36, true);
+        Style(this, install, "Kur", 130, 36, true);
         install.Click += (_, __) => Start();
         open = new Button();
-        Style(open, "Mola'yı aç", OpenWidth, 36, true);
+        Style(this, open, "Mola'yı aç", OpenWidth, 36, true);
         open.Visible = false;
         open.Click += (_, __) => OpenMola();
         close = new Button();
-        Style(close, "Kapat", 100, 36, false);
+        Style(this, close, "Kapat", 100, 36, false);
         close.Visible = false;
         close.Click += (_, __) => { if (setup.Waiting) { setup.Cancelled = true; close.Enabled = false; } else Close(); };
 
@@ -225,7 +225,7 @@ internal class SetupWindow : Form
         Controls.Add(label);
     }
 
-    void Style(Button button, string text, int w, int h, bool primary)
+    internal static void Style(Control parent, Button button, string text, int w, int h, bool primary)
     {
         button.Text = text;
         button.Size = Ui.Z(w, h);
@@ -236,7 +236,7 @@ internal class SetupWindow : Form
         button.BackColor = primary ? Cream : Green;
         button.ForeColor = primary ? Green : Cream;
         if (primary) button.Font = new Font("Segoe UI", 10, FontStyle.Bold);
-        Controls.Add(button);
+        parent.Controls.Add(button);
     }
 
     void Choose()
