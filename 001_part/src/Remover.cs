@@ -330,7 +330,8 @@ class Remover
     {
         int self = Process.GetCurrentProcess().Id;
         bool killed = false;
-        foreach (ManagementObject o in Query("SELECT ProcessId, ExecutablePath FROM Win32_Process"))
+        using (ManagementObjectCollection processes = Query("SELECT ProcessId, ExecutablePath FROM Win32_Process"))
+        foreach (ManagementObject o in processes)
         {
             string path = o["ExecutablePath"] as string;
             int id = Convert.ToInt32(o["ProcessId"]);
@@ -356,7 +357,8 @@ class Remover
 
     static ManagementObjectCollection Query(string wql)
     {
-        return new ManagementObjectSearcher(wql).Get();
+        using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(wql))
+            return searcher.Get();
     }
 
     // Masaüstü, Başlat menüsü ve Başlangıç klasöründeki kısayollardan
