@@ -17,7 +17,7 @@ static class Entry
     {
         Ui.DpiAware();
         bool silent = false;
-        bool keep = false;
+        bool register = false;
         bool firewall = false;
         bool dry = false;
         Remover remover = new Remover();
@@ -33,7 +33,7 @@ static class Entry
                 else if (a == "--verileri-sil")
                     remover.DeleteData = true;
                 else if (a == "--kaydet")
-                    keep = true;
+                    register = true;
                 else if (a == "--guvenlik-duvari-temizle")
                     firewall = true;
                 else if (a == "--dene")
@@ -55,7 +55,7 @@ static class Entry
                 throw new RemoveError("--dene yalnız --guvenlik-duvari-temizle ile kullanılır.");
             // Normalized before any check, registration or comparison uses it.
             remover.Target = Remover.Normalize(remover.Target);
-            if (keep)
+            if (register)
             {
                 // Register runs CheckTarget itself, so this path returns before the check below.
                 remover.Register();
@@ -71,7 +71,7 @@ static class Entry
             remover.SaveLog();
             // Only the plain interactive run shows a box; the other modes report through the exit
             // code and the log.
-            if (silent == false && keep == false && firewall == false)
+            if (silent == false && register == false && firewall == false)
                 MessageBox.Show(Remover.Describe(e), "Mola'yı kaldır", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
         }

@@ -18,7 +18,7 @@ internal static class Entry
     {
         Ui.DpiAware();
 
-        bool silent = false, firewall = false, trial = false;
+        bool silent = false, firewall = false, dry = false;
         Setup setup = new Setup();
         try
         {
@@ -29,7 +29,7 @@ internal static class Entry
                 else if (a == "--kisayolsuz") setup.Shortcuts = false;
                 else if (a == "--baslatma") setup.NoStart = true;
                 else if (a == "--guvenlik-duvari") firewall = true;
-                else if (a == "--dene") trial = true;
+                else if (a == "--dene") dry = true;
                 else if (a == "--hedef" && i + 1 < args.Length) setup.Target = args[++i];
                 else if (a == "--kayit-adi" && i + 1 < args.Length) setup.KeyName = args[++i];
                 else throw new InstallError("Bilinmeyen seçenek: " + args[i] + "\nKullanım: \"Mola Kurulum.exe\" [--sessiz] [--hedef <klasör>] [--kisayolsuz] [--baslatma] [--kayit-adi <ad>]");
@@ -37,7 +37,7 @@ internal static class Entry
             if (setup.KeyName.Length == 0 || setup.KeyName.Length > 40 ||
                 !System.Text.RegularExpressions.Regex.IsMatch(setup.KeyName, "^[A-Za-z0-9_-]+$"))
                 throw new InstallError("Kayıt adı yalnız harf, rakam, - ve _ içerebilir: " + setup.KeyName);
-            if (trial && !firewall) throw new InstallError("--dene yalnız --guvenlik-duvari ile kullanılır.");
+            if (dry && !firewall) throw new InstallError("--dene yalnız --guvenlik-duvari ile kullanılır.");
             setup.Target = Setup.Normalize(setup.Target);
             if (!firewall)
             {
@@ -56,11 +56,11 @@ internal static class Entry
 
         if (firewall)
         {
-            bool dandik;
-            if (!trial && !Setup.IsAdmin()) { setup.Log("Güvenlik duvarı: yönetici yetkisi yok."); dandik = false; }
-            else dandik = setup.SetFirewall(trial);
+            bool added;
+            if (!dry && !Setup.IsAdmin()) { setup.Log("Güvenlik duvarı: yönetici yetkisi yok."); added = false; }
+            else added = setup.SetFirewall(dry);
             setup.SaveLog();
-            return dandik ? 0 : 1;
+            return added ? 0 : 1;
         }
         if (silent)
         {
