@@ -57,11 +57,11 @@ internal static class Local
 
     public static int Port(string root)
     {
-        int port = 3000;
+        int port = AppStrings.Port;
         int parsed;
-        if (int.TryParse(Environment.GetEnvironmentVariable("PORT"), out parsed) && parsed > 0 && parsed < 65536)
+        if (int.TryParse(Environment.GetEnvironmentVariable(AppStrings.PortEnv), out parsed) && parsed > 0 && parsed < 65536)
             port = parsed;
-        if (int.TryParse(Setting(root, "PORT"), out parsed) && parsed > 0 && parsed < 65536)
+        if (int.TryParse(Setting(root, AppStrings.PortEnv), out parsed) && parsed > 0 && parsed < 65536)
             port = parsed;
         return port;
     }
