@@ -12,11 +12,6 @@ internal class RemoveWindow : Form
     static readonly Color Soft = AppStrings.Soft;
     static readonly Color Warn = AppStrings.Warn;
 
-    const string KeepText =
-        "Program, simgeler ve Windows'taki kaydı silinir.\n" +
-        "Satışlar, işletme verileri ve yedekler bu klasörde kalır; Mola'yı yeniden kurarsanız kaldığı yerden devam eder.\n" +
-        "Flash bellek ya da OneDrive'daki ikinci yedeklere hiç dokunulmaz.";
-
     readonly Remover remover;
     readonly Label heading;
     readonly Label sentence;
@@ -71,7 +66,7 @@ internal class RemoveWindow : Form
         note.Top = folder.Bottom + Ui.S(16);
         note.ForeColor = Soft;
         int keepHeight = Ui.TextHeight(note, 40);
-        note.Text = KeepText;
+        note.Text = AppStrings.KeepText;
         note.Height = Math.Max(keepHeight, Ui.TextHeight(note, 40));
 
         wipe = new CheckBox();
@@ -82,7 +77,7 @@ internal class RemoveWindow : Form
         Controls.Add(wipe);
         wipe.CheckedChanged += delegate
         {
-            note.Text = wipe.Checked ? AppStrings.WipeText : KeepText;
+            note.Text = wipe.Checked ? AppStrings.WipeText : AppStrings.KeepText;
             note.ForeColor = wipe.Checked ? Warn : Soft;
         };
 
@@ -216,9 +211,7 @@ internal class RemoveWindow : Form
     void ShowNotes()
     {
         StringBuilder text = new StringBuilder();
-        text.AppendLine(remover.DeleteData ?
-            "İkinci yedek yerindeki (flash bellek, OneDrive) yedekler duruyor." :
-            "Mola'yı yeniden kurarsanız kaldığı yerden devam eder. Tamamen silmek isterseniz bu klasörü silebilirsiniz.");
+        text.AppendLine(remover.DeleteData ? AppStrings.RemovedWiped : AppStrings.RemovedKeep);
         foreach (string line in remover.Notes) text.AppendLine(line);
         note.Text = text.ToString().Trim();
         note.Top = Ui.S(140);
