@@ -281,7 +281,7 @@ internal class Setup
 
     void KillLeftovers()
     {
-        foreach (string name in new[] { "node", Path.GetFileNameWithoutExtension("Mola.exe") })
+        foreach (string name in new[] { "node", Path.GetFileNameWithoutExtension(AppStrings.Launcher) })
             foreach (Process process in Process.GetProcessesByName(name))
                 using (process)
                 {
@@ -338,7 +338,7 @@ internal class Setup
         }
         if (!FirewallAdded)
             Warnings.Add((FirewallDeclined ? "Güvenlik duvarı izni verilmedi. " : "Güvenlik duvarı izni eklenemedi. ")
-                         + "Tabletler bağlanamazsa Mola penceresinde Tabletler > \"İzni düzelt\"e basın.");
+                         + AppStrings.FirewallHint);
     }
 
     bool Lan()
@@ -537,7 +537,7 @@ internal class Setup
         lt.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, new object[] { exe });
         lt.InvokeMember("Arguments", BindingFlags.SetProperty, null, link, new object[] { arguments });
         lt.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, new object[] { Target });
-        lt.InvokeMember("Description", BindingFlags.SetProperty, null, link, new object[] { "Mola adisyon ve QR menü" });
+        lt.InvokeMember("Description", BindingFlags.SetProperty, null, link, new object[] { AppStrings.Description });
         lt.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, new object[] { exe + ",0" });
         lt.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, null);
         Log("Kısayol: " + path);

@@ -114,7 +114,7 @@ internal class SetupWindow : Form
         Place(heading, "Mola kurulumu");
         heading.Font = new Font("Georgia", 20);
         sentence = new Label();
-        Place(sentence, "Mola bu bilgisayara kurulur. İnternet gerekmez. Windows yalnız tabletlerin bağlanabilmesi (güvenlik duvarı izni) için bir kez yönetici onayı sorar. Önceki verileriniz ve yedekleriniz korunur.");
+        Place(sentence, AppStrings.SetupSentence);
         sentence.ForeColor = Soft;
 
         folderTitle = new Label();
@@ -134,7 +134,7 @@ internal class SetupWindow : Form
         desktop.Text = "Masaüstüne simge ekle"; desktop.Checked = true; desktop.AutoSize = true;
         Controls.Add(desktop);
         startup = new CheckBox();
-        startup.Text = "Bilgisayar açılınca başlat"; startup.Checked = true; startup.AutoSize = true;
+        startup.Text = AppStrings.StartupLabel; startup.Checked = true; startup.AutoSize = true;
         Controls.Add(startup);
         if (!setup.Shortcuts) { desktop.Checked = startup.Checked = false; desktop.Enabled = startup.Enabled = false; }
 
@@ -243,7 +243,7 @@ internal class SetupWindow : Form
     {
         using (FolderBrowserDialog dialog = new FolderBrowserDialog())
         {
-            dialog.Description = "Mola'nın kurulacağı klasörü seçin. Verileriniz ve yedekleriniz de bu klasörde durur.";
+            dialog.Description = AppStrings.ChooseText;
             dialog.SelectedPath = Directory.Exists(setup.Target)
                 ? setup.Target : Path.GetDirectoryName(setup.Target);
             if (dialog.ShowDialog(this) != DialogResult.OK || string.IsNullOrEmpty(dialog.SelectedPath)) return;
@@ -256,7 +256,7 @@ internal class SetupWindow : Form
             try { setup.Target = Setup.Normalize(chosen); folder.Text = setup.Target; }
             catch (PathTooLongException)
             {
-                MessageBox.Show(this, "Klasör yolu Windows için çok uzun.\n\nPaketi Masaüstü gibi kısa bir klasöre kopyalayıp yeniden çalıştırın; kurulacak klasör de kısa bir yolda olsun (varsayılan klasör uygundur).",
+                MessageBox.Show(this, Setup.LongPath,
                     "Mola kurulumu", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
